@@ -74,7 +74,7 @@ namespace AX2Uninstall
             #endregion
 
             #region Files
-            if (is_dotnet64) DeleteAllDll(@"C:\Program Files (x86)\Gordic\"); else DeleteAllDll(@"C:\Program Files\Telvovio\");
+            if (is_dotnet64) DeleteAllDll(@"C:\Program Files (x86)\Telvovio\"); else DeleteAllDll(@"C:\Program Files\Telvovio\");
 
             // Only one system folder is cleaned. When C:\Windows exists, C:\WINNT is never
             // checked.

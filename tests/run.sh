@@ -49,6 +49,17 @@ check "C:\\Windows AX2.dll removed" gone 'work/C:\Windows\Downloaded Program Fil
 check "C:\\Windows ax2.inf removed" gone 'work/C:\Windows\Downloaded Program Files\ax2.inf'
 check "C:\\WINNT left alone" kept 'work/C:\WINNT\Downloaded Program Files\AX2.dll'
 
+# Files job on 64-bit Windows, with C:\WINNT alone.
+fresh files-64bit-winnt
+mkdir "$T/work/C:\\Program Files (x86)\\" "$T/work/C:\\WINNT\\"
+file 'C:\Program Files (x86)\Telvovio\AX2.dll' 'C:\Program Files\Telvovio\AX2.dll' \
+    'C:\WINNT\Downloaded Program Files\AX2.dll' 'C:\WINNT\Downloaded Program Files\ax2.inf'
+run
+check "x86 install folder's AX2.dll removed" gone 'work/C:\Program Files (x86)\Telvovio\AX2.dll'
+check "32-bit install folder left alone" kept 'work/C:\Program Files\Telvovio\AX2.dll'
+check "C:\\WINNT AX2.dll removed" gone 'work/C:\WINNT\Downloaded Program Files\AX2.dll'
+check "C:\\WINNT ax2.inf removed" gone 'work/C:\WINNT\Downloaded Program Files\ax2.inf'
+
 # Log job, with nothing installed.
 fresh nothing-installed
 run
