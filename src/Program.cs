@@ -152,7 +152,7 @@ namespace AX2Uninstall
                 }
                 catch (Exception se)
                 {
-                    Log("AX2ninstall.DeleteFile exc: "+se.Message);
+                    Log("AX2Uninstall.DeleteFile exc: "+se.Message);
                 }
             }
         }

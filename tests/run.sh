@@ -4,8 +4,8 @@
 set -u
 cd "$(dirname "$0")/.."
 dotnet build -c Release -nologo -v q > /dev/null || { echo "0 passed, 1 failed"; exit 1; }
-exe=$PWD/bin/Release/net48/AX2Uninstall.exe
 base=$(mktemp -d); chmod 755 "$base"; trap 'rm -rf "$base"' EXIT
+exe=$base/AX2Uninstall.exe; cp bin/Release/net48/AX2Uninstall.exe "$exe"   # where any user may run it
 passed=0; failed=0
 
 check() {   # check WHAT COMMAND...: counts one check
@@ -59,6 +59,18 @@ check "x86 install folder's AX2.dll removed" gone 'work/C:\Program Files (x86)\T
 check "32-bit install folder left alone" kept 'work/C:\Program Files\Telvovio\AX2.dll'
 check "C:\\WINNT AX2.dll removed" gone 'work/C:\WINNT\Downloaded Program Files\AX2.dll'
 check "C:\\WINNT ax2.inf removed" gone 'work/C:\WINNT\Downloaded Program Files\ax2.inf'
+
+# Failed deletions, run by an unprivileged user who may not remove the AX2 file, nor one AX2 key
+# whose parent key stays root's: both are logged, and the run goes on.
+fresh unprivileged
+key "$CR/clsid/$AX2" "$CR/ax2.ax2"
+mkdir "$T/work/C:\\Windows\\"; file 'C:\Windows\Downloaded Program Files\AX2.dll'
+chown -R 65534:65534 "$T"; chown 0:0 "$T/work" "$T/$CR/clsid"
+run setpriv --reuid=65534 --regid=65534 --clear-groups
+check "key deletion failure logged" grep -q '^AX2Uninstall.DeleteRegistryKey exc: ' "$T/log"
+check "file deletion failure logged" grep -q '^AX2Uninstall.DeleteFile exc: ' "$T/log"
+check "removable key removed" gone "$CR/ax2.ax2"
+check "last line" [ "$(tail -n 1 "$T/log")" = "AX2 Uninstall Done." ]
 
 # Log job, with nothing installed.
 fresh nothing-installed
