@@ -58,7 +58,7 @@ namespace AX2Uninstall
             }
             else
             {
-                DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\ModuleUsage\C:/Program Files/Telvovio/ax2.dll");
+                DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\ModuleUsage\C:/Program Files/Telvovio/ax2.dll");
             }
             DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Code Store Database\Distribution Units\{A37D61CF-622A-4775-955E-492A0616D75F}");
             DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\ModuleUsage\C:/Windows/Downloaded Program Files/ax2.dll");
@@ -126,6 +126,7 @@ namespace AX2Uninstall
             RegistryKey o = regBranch.OpenSubKey(key);
             if (o != null)
             {
+                o.Close();
                 try
                 {
                     // This removes the key with all its subkeys. A failure is logged and the run

@@ -34,7 +34,7 @@ AX2={a37d61cf-622a-4775-955e-492a0616d75f}; LIB={3b2994a4-8079-42cb-a472-ba99e1a
 fresh registry-and-files-32bit
 ax2_keys=("$CR/ax2.ax2.31" "$CR/clsid/$AX2" "$LM/classes/wow6432node/clsid/$AX2"
     "$CU/microsoft/windows/currentversion/ext/stats/$AX2" "$CR/typelib/$LIB" "$CR/wow6432node/appid/ax2.dll"
-    "$LM/wow6432node/microsoft/windows/currentversion/moduleusage/c:/program files/telvovio/ax2.dll"
+    "$LM/microsoft/windows/currentversion/moduleusage/c:/program files/telvovio/ax2.dll"
     "$CR/installer/products/52a3338aff844114a8230d8177f97cc2"
     "$LM/microsoft/windows/currentversion/uninstall/{a8333a25-48ff-4114-8a32-d018779fc72c}")
 key "${ax2_keys[@]}" "$CR/ax2.ax2.31/clsid" "$CR/clsid/{00020424-0000-0000-c000-000000000046}"
