@@ -70,7 +70,7 @@ namespace AX2Uninstall
             // The first argument is appended directly to the Installer key paths. The second is
             // wrapped in braces to name the Uninstall entry, so both must describe the same
             // product.
-            DeleteRegistryForGuides("52A3338AFF844114A8230D8177F97CC2", "A8333A25-48FF-4114-8A32-D018779FC72C");
+            DeleteRegistryForGuids("52A3338AFF844114A8230D8177F97CC2", "A8333A25-48FF-4114-8A32-D018779FC72C");
             #endregion
 
             #region Files
@@ -100,7 +100,7 @@ namespace AX2Uninstall
         /// the plug-in no longer shows as installed. guid_1 must be given without braces, and
         /// guid_2 without braces or hyphens added.
         /// </summary>
-        static void DeleteRegistryForGuides(string guid_1, string guid_2)
+        static void DeleteRegistryForGuids(string guid_1, string guid_2)
         {
             DeleteRegistryKey(Registry.ClassesRoot, @"Installer\Features\" + guid_1);
             DeleteRegistryKey(Registry.ClassesRoot, @"Installer\Products\" + guid_1);
