@@ -97,21 +97,21 @@ namespace AX2Uninstall
 
         /// <summary>
         /// This removes the Windows Installer product, feature, component and Uninstall records, so
-        /// the plug-in no longer shows as installed. guid_1 must be given without braces, and
-        /// guid_2 without braces or hyphens added.
+        /// the plug-in no longer shows as installed. packedProductCode must be given without
+        /// braces, and productCode without braces or hyphens added.
         /// </summary>
-        static void DeleteRegistryForGuids(string guid_1, string guid_2)
+        static void DeleteRegistryForGuids(string packedProductCode, string productCode)
         {
-            DeleteRegistryKey(Registry.ClassesRoot, @"Installer\Features\" + guid_1);
-            DeleteRegistryKey(Registry.ClassesRoot, @"Installer\Products\" + guid_1);
-            DeleteRegistryKey(Registry.ClassesRoot, @"Installer\UpgradeCodes\" + guid_1);
-            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Classes\Installer\Features\" + guid_1);
-            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Classes\Installer\Products\" + guid_1);
-            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{"+guid_2+"}");
-            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{"+guid_2+"}");
-            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Components\93472AE4452C39C4992F9705D851296C\" + guid_1);
-            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Components\" + guid_1);
-            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\" + guid_1);
+            DeleteRegistryKey(Registry.ClassesRoot, @"Installer\Features\" + packedProductCode);
+            DeleteRegistryKey(Registry.ClassesRoot, @"Installer\Products\" + packedProductCode);
+            DeleteRegistryKey(Registry.ClassesRoot, @"Installer\UpgradeCodes\" + packedProductCode);
+            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Classes\Installer\Features\" + packedProductCode);
+            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Classes\Installer\Products\" + packedProductCode);
+            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{"+productCode+"}");
+            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{"+productCode+"}");
+            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Components\93472AE4452C39C4992F9705D851296C\" + packedProductCode);
+            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Components\" + packedProductCode);
+            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\" + packedProductCode);
         }
 
         /// <summary>
