@@ -29,7 +29,7 @@ namespace AX2Uninstall
             string dir_path = @"C:\Program Files (x86)\";
             // The presence of the "Program Files (x86)" folder is the test for a 64-bit Windows,
             // and it picks both the ModuleUsage entry and the install folder below.
-            bool is_dotnet64=Directory.Exists(dir_path);
+            bool is64bitOS=Directory.Exists(dir_path);
             // On a 64-bit system, 32-bit COM registrations live under the Wow6432Node branch. Each
             // location is tried, and missing ones are skipped.
             DeleteRegistryKey(Registry.ClassesRoot, @"Wow6432Node\CLSID\{A37D61CF-622A-4775-955E-492A0616D75F}");
@@ -50,7 +50,7 @@ namespace AX2Uninstall
             DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Classes\Wow6432Node\TypeLib\{3B2994A4-8079-42CB-A472-BA99E1A9CF37}");
             DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Wow6432Node\Classes\AppID\{3B2994A4-8079-42CB-A472-BA99E1A9CF37}");
             DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Wow6432Node\Classes\TypeLib\{3B2994A4-8079-42CB-A472-BA99E1A9CF37}");
-            if (is_dotnet64)
+            if (is64bitOS)
             {
                 // The ModuleUsage key name is the library path with forward slashes, so it must
                 // match the recorded path character for character.
@@ -74,7 +74,7 @@ namespace AX2Uninstall
             #endregion
 
             #region Files
-            if (is_dotnet64) DeleteAllDll(@"C:\Program Files (x86)\Telvovio\"); else DeleteAllDll(@"C:\Program Files\Telvovio\");
+            if (is64bitOS) DeleteAllDll(@"C:\Program Files (x86)\Telvovio\"); else DeleteAllDll(@"C:\Program Files\Telvovio\");
 
             // Only one system folder is cleaned. When C:\Windows exists, C:\WINNT is never
             // checked.
