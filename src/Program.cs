@@ -26,10 +26,9 @@ namespace AX2Uninstall
             DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Classes\CLSID\{A37D61CF-622A-4775-955E-492A0616D75F}");
             DeleteRegistryKey(Registry.ClassesRoot, @"CLSID\{A37D61CF-622A-4775-955E-492A0616D75F}");
 
-            string dir_path = @"C:\Program Files (x86)\";
             // The presence of the "Program Files (x86)" folder is the test for a 64-bit Windows,
             // and it picks both the ModuleUsage entry and the install folder below.
-            bool is64bitOS=Directory.Exists(dir_path);
+            bool is64bitOS=Directory.Exists(@"C:\Program Files (x86)\");
             // On a 64-bit system, 32-bit COM registrations live under the Wow6432Node branch. Each
             // location is tried, and missing ones are skipped.
             DeleteRegistryKey(Registry.ClassesRoot, @"Wow6432Node\CLSID\{A37D61CF-622A-4775-955E-492A0616D75F}");
@@ -78,14 +77,12 @@ namespace AX2Uninstall
 
             // Only one system folder is cleaned. When C:\Windows exists, C:\WINNT is never
             // checked.
-            bool hasWindows = Directory.Exists(@"C:\Windows\");
-            bool hasWinnt = Directory.Exists(@"C:\WINNT\");
-            if (hasWindows)
+            if (Directory.Exists(@"C:\Windows\"))
             {
                 DeleteAllDll(@"C:\Windows\Downloaded Program Files\");
                 DeleteFile(@"C:\Windows\Downloaded Program Files\ax2.inf");
             }
-            else if (hasWinnt)
+            else if (Directory.Exists(@"C:\WINNT\"))
             {
                 DeleteAllDll(@"C:\WINNT\Downloaded Program Files\");
                 DeleteFile(@"C:\WINNT\Downloaded Program Files\ax2.inf");
@@ -144,8 +141,7 @@ namespace AX2Uninstall
         {
             Log("AX2Uninstall.DeleteFile file: "+filePath);
             // A missing file is treated as already removed and is not logged as an error.
-            bool b = File.Exists(filePath);
-            if (b)
+            if (File.Exists(filePath))
             {
                 try
                 {
