@@ -120,10 +120,10 @@ namespace AX2Uninstall
             Log("AX2Uninstall.DeleteRegistryKey reg: " + key);
             // The existence check keeps absent keys silent, so only real deletion failures are
             // logged. An access-denied error here is not caught and ends the run.
-            RegistryKey o = regBranch.OpenSubKey(key);
-            if (o != null)
+            RegistryKey subKey = regBranch.OpenSubKey(key);
+            if (subKey != null)
             {
-                o.Close();
+                subKey.Close();
                 try
                 {
                     // This removes the key with all its subkeys. A failure is logged and the run
