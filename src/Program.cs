@@ -73,18 +73,18 @@ namespace AX2Uninstall
             #endregion
 
             #region Files
-            if (is64bitOS) DeleteAllDll(@"C:\Program Files (x86)\Telvovio\"); else DeleteAllDll(@"C:\Program Files\Telvovio\");
+            if (is64bitOS) DeleteAX2Dll(@"C:\Program Files (x86)\Telvovio\"); else DeleteAX2Dll(@"C:\Program Files\Telvovio\");
 
             // Only one system folder is cleaned. When C:\Windows exists, C:\WINNT is never
             // checked.
             if (Directory.Exists(@"C:\Windows\"))
             {
-                DeleteAllDll(@"C:\Windows\Downloaded Program Files\");
+                DeleteAX2Dll(@"C:\Windows\Downloaded Program Files\");
                 DeleteFile(@"C:\Windows\Downloaded Program Files\ax2.inf");
             }
             else if (Directory.Exists(@"C:\WINNT\"))
             {
-                DeleteAllDll(@"C:\WINNT\Downloaded Program Files\");
+                DeleteAX2Dll(@"C:\WINNT\Downloaded Program Files\");
                 DeleteFile(@"C:\WINNT\Downloaded Program Files\ax2.inf");
             }
             #endregion
@@ -155,10 +155,9 @@ namespace AX2Uninstall
         }
 
         /// <summary>
-        /// Only AX2.dll is deleted, despite the method's name. FolderPath must end with a backslash
-        /// because it is joined by plain concatenation.
+        /// FolderPath must end with a backslash because it is joined by plain concatenation.
         /// </summary>
-        static void DeleteAllDll(string FolderPath)
+        static void DeleteAX2Dll(string FolderPath)
         {
             DeleteFile(FolderPath + "AX2.dll");
         }
